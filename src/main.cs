@@ -1,7 +1,5 @@
 using System;
 
-using Fluent;
-using CoFluentUnit;
 using Ch.Elca.Iiop.Idl;
 using Ch.Elca.Iiop;
 using System.Runtime.Remoting.Channels;
