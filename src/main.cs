@@ -166,6 +166,7 @@ namespace AAS_CORBA
             }
 
             iCoFluentSchemeController = (ICoFluentSchemeController)iCoFluentUnit.getSchemeControllerInstance();
+            dotNetCoFluentSchemeController = null;
             if (iCoFluentSchemeController == null)
             {
                 ChannelServices.UnregisterChannel(iiopChannel);

@@ -246,6 +246,18 @@ namespace Tests
             Assert.Equal("1", ((ICoFluentSchemeController)unit.getSchemeControllerInstance()).getRpVar("x"));
             unit.setComponentName("rod");
             Assert.Equal("rod", ((ICoFluentUnit)unit.getCapeUnitControllerInstance()).getComponentName());
+            var unit110 = m_server.Connect110();
+            unit110.getSchemeControllerInstance();
+            using (Server other = new Server())
+            {
+                unit.ConnectToServerFromIorFile(other.m_stringKeyFile);
+                unit110.ConnectToServerFromIorFile(other.m_stringKeyFile);
+                unit.getDotNetCoFluentSchemeControllerInstance().setRpVar("y", "2");
+                unit110.getSchemeControllerInstance().setRpVar("z", "3");
+                var otherController = other.Connect().getDotNetCoFluentSchemeControllerInstance();
+                Assert.Equal("2", otherController.getRpVar("y"));
+                Assert.Equal("3", otherController.getRpVar("z"));
+            }
         }
 
         [Fact]

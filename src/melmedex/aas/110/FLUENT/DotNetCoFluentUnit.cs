@@ -255,10 +255,12 @@ namespace MELMEDEX.AAS110.FLUENT
             }
 
             iCoFluentSchemeController = (AAS_CORBA.ICoFluentSchemeController)iCoFluentUnit.getSchemeControllerInstance();
+            dotNetCoFluentSchemeController = null;
             if (null == iCoFluentSchemeController)
             {
                 System.Runtime.Remoting.Channels.ChannelServices.UnregisterChannel(iiopChannel);
                 ICoFluentUnitError iCoFluentUnitErrorForThrow = new ICoFluentUnitError(4, "Scheme interpreter access failure", "Cannot retrieve iCoFluentSchemeController interface", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "ConnectToServerFromIorFile", "");
+                throw iCoFluentUnitErrorForThrow;
             }
         }
 
