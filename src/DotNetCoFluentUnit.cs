@@ -266,9 +266,9 @@ namespace AAS_CORBA
             return iCoFluentUnit.getNrInputParameters();
         }
 
-        public string getInputParameterNameByIndex(int iInputParameterIndex)
+        public string getInputParameterNameByIndex(int p_iInputParameterIndex)
         {
-            return iCoFluentUnit.getInputParameterNameByIndex(iInputParameterIndex);
+            return iCoFluentUnit.getInputParameterNameByIndex(p_iInputParameterIndex);
         }
 
         public void setInputParameterValueByIndex(int p_iInputParameterIndex, float p_lfInputParameterValue)
@@ -276,9 +276,9 @@ namespace AAS_CORBA
             iCoFluentUnit.setInputParameterValueByIndex(p_iInputParameterIndex, p_lfInputParameterValue);
         }
 
-        public void setInputParameterValueByName(string p_stringInputParameterIndex, float p_lfInputParameterValue)
+        public void setInputParameterValueByName(string p_stringInputParameterName, float p_lfInputParameterValue)
         {
-            iCoFluentUnit.setInputParameterValueByName(p_stringInputParameterIndex, p_lfInputParameterValue);
+            iCoFluentUnit.setInputParameterValueByName(p_stringInputParameterName, p_lfInputParameterValue);
         }
 
         public int getNrOutputParameters()
@@ -296,9 +296,9 @@ namespace AAS_CORBA
             return iCoFluentUnit.getOutputParameterValueByIndex(p_iOutputParameterIndex);
         }
 
-        public float getOutputParameterValueByName(string p_lInputParameterIndex)
+        public float getOutputParameterValueByName(string p_stringOutputParameterName)
         {
-            return iCoFluentUnit.getOutputParameterValueByName(p_lInputParameterIndex);
+            return iCoFluentUnit.getOutputParameterValueByName(p_stringOutputParameterName);
         }
 
         public int getNrReports()
@@ -306,9 +306,9 @@ namespace AAS_CORBA
             return iCoFluentUnit.getNrReports();
         }
 
-        public string getReportNameByIndex(int p_iOutputParameterIndex)
+        public string getReportNameByIndex(int p_iReportIndex)
         {
-            return iCoFluentUnit.getReportNameByIndex(p_iOutputParameterIndex);
+            return iCoFluentUnit.getReportNameByIndex(p_iReportIndex);
         }
 
         public string getReportDescription(string p_szReportName)
@@ -349,7 +349,7 @@ namespace AAS_CORBA
         {
             if (dotNetCoFluentSchemeController == null)
             {
-                //iCoFluentSchemeController has not been defined means that server IOR was not avaiable or
+                //iCoFluentSchemeController has not been defined means that server IOR was not available or
                 //not accessible. Simulation connection is not possible.
                 if (iCoFluentSchemeController == null)
                 {

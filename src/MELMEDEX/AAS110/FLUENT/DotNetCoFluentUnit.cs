@@ -317,34 +317,34 @@ namespace MELMEDEX.AAS110.FLUENT
         {
             return (System.Int64)iCoFluentUnit.getNrInputParameters();
         }
-        public string getInputParameterNameByIndex(System.Int64 lInputParameterIndex)
+        public string getInputParameterNameByIndex(System.Int64 p_lInputParameterIndex)
         {
-            return iCoFluentUnit.getInputParameterNameByIndex((int)lInputParameterIndex);
+            return iCoFluentUnit.getInputParameterNameByIndex((int)p_lInputParameterIndex);
         }
         public void setInputParameterValueByIndex( System.Int64 p_lInputParameterIndex, System.Single p_lfInputParameterValue )
         {
             iCoFluentUnit.setInputParameterValueByIndex((int)p_lInputParameterIndex, p_lfInputParameterValue);
         }
-        public void setInputParameterValueByName(string p_stringInputParameterIndex, System.Single p_lfInputParameterValue )
+        public void setInputParameterValueByName(string p_stringInputParameterName, System.Single p_lfInputParameterValue )
         {
-            iCoFluentUnit.setInputParameterValueByName(p_stringInputParameterIndex, p_lfInputParameterValue);
+            iCoFluentUnit.setInputParameterValueByName(p_stringInputParameterName, p_lfInputParameterValue);
         }
 
         public System.Int64 getNrOutputParameters()
         {
             return (System.Int64)iCoFluentUnit.getNrOutputParameters();
         }
-        public string getOutputParameterNameByIndex(System.Int64 lOutputParameterIndex)
+        public string getOutputParameterNameByIndex(System.Int64 p_lOutputParameterIndex)
         {
-            return iCoFluentUnit.getOutputParameterNameByIndex((int)lOutputParameterIndex);
+            return iCoFluentUnit.getOutputParameterNameByIndex((int)p_lOutputParameterIndex);
         }
         public System.Single getOutputParameterValueByIndex(System.Int64 p_lOutputParameterIndex)
         {
             return iCoFluentUnit.getOutputParameterValueByIndex((int)p_lOutputParameterIndex);
         }
-        public System.Single getOutputParameterValueByName(string p_lInputParameterIndex)
+        public System.Single getOutputParameterValueByName(string p_stringOutputParameterName)
         {
-            return iCoFluentUnit.getOutputParameterValueByName(p_lInputParameterIndex);
+            return iCoFluentUnit.getOutputParameterValueByName(p_stringOutputParameterName);
         }
 
         public System.Int64 getNrReports()
@@ -352,9 +352,9 @@ namespace MELMEDEX.AAS110.FLUENT
             return iCoFluentUnit.getNrReports();
 
         }
-        public string getReportNameByIndex(System.Int64 lOutputParameterIndex)
+        public string getReportNameByIndex(System.Int64 p_lReportIndex)
         {
-            return iCoFluentUnit.getReportNameByIndex((int)lOutputParameterIndex);
+            return iCoFluentUnit.getReportNameByIndex((int)p_lReportIndex);
         }
 
         public string getReportDescription(string p_szReportName)
