@@ -146,13 +146,12 @@ namespace AAS_CORBA
             catch { }
 
             // Read the IOR file
-            string fileToLookFor = p_stringIorFile;
             if (!File.Exists(p_stringIorFile))
             {
                 ChannelServices.UnregisterChannel(iiopChannel);
                 throw new DotNetCoFluentUnitError(2, "Invalid Fluent key file", "Cannot open Fluent aaS key", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "ConnectToServerFromIorFile", "");
             }
-            StreamReader streamReader = new StreamReader(fileToLookFor);
+            StreamReader streamReader = new StreamReader(p_stringIorFile);
             ior = streamReader.ReadToEnd();
             streamReader.Close();
 
@@ -160,9 +159,8 @@ namespace AAS_CORBA
             iCoFluentUnit = (ICoFluentUnit)RemotingServices.Connect(typeof(ICoFluentUnit), ior);
             if (iCoFluentUnit == null)
             {
-                DotNetCoFluentUnitError p_iCoFluentUnitError = new DotNetCoFluentUnitError(3, "Connection failure", "Cannot connect with iCoFluentUnit server", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "ConnectToServerFromIorFile", "");
                 ChannelServices.UnregisterChannel(iiopChannel);
-                throw p_iCoFluentUnitError;
+                throw new DotNetCoFluentUnitError(3, "Connection failure", "Cannot connect with iCoFluentUnit server", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "ConnectToServerFromIorFile", "");
             }
 
             iCoFluentSchemeController = (ICoFluentSchemeController)iCoFluentUnit.getSchemeControllerInstance();

@@ -221,8 +221,7 @@ namespace MELMEDEX.AAS110.FLUENT
             Ch.Elca.Iiop.IiopChannel iiopChannel = new Ch.Elca.Iiop.IiopChannel();
             if (null == iiopChannel)
             {
-                ICoFluentUnitError iCoFluentUnitErrorForThrow = new ICoFluentUnitError(1, "Invalid IIOP Channel", "IIOP Channel cannot be instantiated", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "ConnectToServerFromIorFile", "");
-                throw iCoFluentUnitErrorForThrow;
+                throw new ICoFluentUnitError(1, "Invalid IIOP Channel", "IIOP Channel cannot be instantiated", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "ConnectToServerFromIorFile", "");
             }
             try
             {
@@ -231,27 +230,24 @@ namespace MELMEDEX.AAS110.FLUENT
             catch 
             {}
 
-            string stringIorFile = p_stringIorFile;
-            if (System.IO.File.Exists(stringIorFile))
+            if (System.IO.File.Exists(p_stringIorFile))
             {
-                System.IO.StreamReader strReader = new System.IO.StreamReader(stringIorFile);
+                System.IO.StreamReader strReader = new System.IO.StreamReader(p_stringIorFile);
                 ior = strReader.ReadToEnd();
                 strReader.Close();
             }
             else
             {
                 System.Runtime.Remoting.Channels.ChannelServices.UnregisterChannel(iiopChannel);
-                ICoFluentUnitError iCoFluentUnitErrorForThrow = new ICoFluentUnitError(2, "Invalid Fluent key file", "Cannot open Fluent aaS key", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "ConnectToServerFromIorFile", "");
-                throw iCoFluentUnitErrorForThrow;
+                throw new ICoFluentUnitError(2, "Invalid Fluent key file", "Cannot open Fluent aaS key", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "ConnectToServerFromIorFile", "");
             }
 
             iCoFluentUnit = (AAS_CORBA.ICoFluentUnit)System.Runtime.Remoting.RemotingServices.Connect(typeof(AAS_CORBA.ICoFluentUnit), ior);
             if (null == iCoFluentUnit)
             {
-                ICoFluentUnitError iCoFluentUnitErrorForThrow = new ICoFluentUnitError(3, "Connection failure", "Cannot connect with iCoFluentUnit server", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "ConnectToServerFromIorFile", "");
                 System.Runtime.Remoting.Channels.ChannelServices.UnregisterChannel(iiopChannel); 
 
-                throw iCoFluentUnitErrorForThrow;
+                throw new ICoFluentUnitError(3, "Connection failure", "Cannot connect with iCoFluentUnit server", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "ConnectToServerFromIorFile", "");
             }
 
             iCoFluentSchemeController = (AAS_CORBA.ICoFluentSchemeController)iCoFluentUnit.getSchemeControllerInstance();
@@ -259,8 +255,7 @@ namespace MELMEDEX.AAS110.FLUENT
             if (null == iCoFluentSchemeController)
             {
                 System.Runtime.Remoting.Channels.ChannelServices.UnregisterChannel(iiopChannel);
-                ICoFluentUnitError iCoFluentUnitErrorForThrow = new ICoFluentUnitError(4, "Scheme interpreter access failure", "Cannot retrieve iCoFluentSchemeController interface", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "ConnectToServerFromIorFile", "");
-                throw iCoFluentUnitErrorForThrow;
+                throw new ICoFluentUnitError(4, "Scheme interpreter access failure", "Cannot retrieve iCoFluentSchemeController interface", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "ConnectToServerFromIorFile", "");
             }
         }
 
@@ -292,7 +287,7 @@ namespace MELMEDEX.AAS110.FLUENT
         }
         public System.Int64 getNrIterations()
         {
-            return (System.Int64)iCoFluentUnit.getNrIterations();
+            return iCoFluentUnit.getNrIterations();
         }
 
         public void loadCase(string p_szCaseFileName)
@@ -315,7 +310,7 @@ namespace MELMEDEX.AAS110.FLUENT
 
         public System.Int64 getNrInputParameters()
         {
-            return (System.Int64)iCoFluentUnit.getNrInputParameters();
+            return iCoFluentUnit.getNrInputParameters();
         }
         public string getInputParameterNameByIndex(System.Int64 p_lInputParameterIndex)
         {
@@ -332,7 +327,7 @@ namespace MELMEDEX.AAS110.FLUENT
 
         public System.Int64 getNrOutputParameters()
         {
-            return (System.Int64)iCoFluentUnit.getNrOutputParameters();
+            return iCoFluentUnit.getNrOutputParameters();
         }
         public string getOutputParameterNameByIndex(System.Int64 p_lOutputParameterIndex)
         {
@@ -381,8 +376,7 @@ namespace MELMEDEX.AAS110.FLUENT
                 }
                 else
                 {
-                    ICoFluentUnitError iCoFluentUnitErrorForThrow = new ICoFluentUnitError(3, "Connection failure", "Cannot connect with Fluent server", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "getSchemeControllerInstance", "");
-                    throw iCoFluentUnitErrorForThrow;
+                    throw new ICoFluentUnitError(3, "Connection failure", "Cannot connect with Fluent server", "DotNetCoFluentUnit", "DotNetCoFluentUnit", "getSchemeControllerInstance", "");
                 }
             }
 
@@ -445,26 +439,22 @@ namespace MELMEDEX.AAS110.FLUENT
             }
             catch (AAS_CORBA.EYesNoQuestion CorbaQuestion)
             {
-                EYesNoQuestion eYesNoQuestion = new EYesNoQuestion(CorbaQuestion);
-                throw eYesNoQuestion;
+                throw new EYesNoQuestion(CorbaQuestion);
  
             }
             catch (AAS_CORBA.EMenuGetQuestion CorbaQuestion)
             {
-                EMenuGetQuestion eMenuGetQuestion = new EMenuGetQuestion(CorbaQuestion);
-                throw eMenuGetQuestion;
+                throw new EMenuGetQuestion(CorbaQuestion);
 
             }
             catch (AAS_CORBA.EReadQGenericQuestion CorbaQuestion)
             {
-                EReadQGenericQuestion eReadQGenericQuestion = new EReadQGenericQuestion(CorbaQuestion);
-                throw eReadQGenericQuestion;
+                throw new EReadQGenericQuestion(CorbaQuestion);
 
             }
             catch (AAS_CORBA.EReadUnquotedString CorbaQuestion)
             {
-                EReadUnquotedString eReadUnquotedString = new EReadUnquotedString(CorbaQuestion);
-                throw eReadUnquotedString;
+                throw new EReadUnquotedString(CorbaQuestion);
 
             }
         }
